@@ -1,0 +1,488 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using System.IO;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+
+using System.Drawing;
+using Autodesk.AutoCAD.Internal;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace ConvertLineTypes
+{
+    public partial class ConvLinesDialog : Form
+    {
+        private IContainer components = null;
+        private Label lblTitle;
+        internal ColumnHeader Nom;
+        private ColumnHeader Descr;
+        private ColumnHeader Conv;
+        private ImageList imgLst;
+        private Button cmdGetFile;
+        private Label lblScale;
+        private Button cmdConvert;
+        private Button cmdCancel;
+        internal TextBox txtScale;
+        private GroupBox grpFile;
+        private Label lblFile;
+        private Button cmdExport;
+        private Button cmdImport;
+        private CheckBox chkScale;
+        private Button cmdHelp;
+        private ColumnHeader Pres;
+        private ListView lstLTypes;
+        private static string m_filename = string.Empty;
+        private static string m_newLineType = string.Empty;
+        private Dictionary<string, string> m_curLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+        private static Dictionary<string, string> m_refLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+        private Dictionary<string, string> m_result = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+
+        internal static string Filename
+        {
+            get
+            {
+                return m_filename;
+            }
+        }
+
+        internal static string LineType
+        {
+            set
+            {
+                m_newLineType = value;
+            }
+        }
+
+        internal static Dictionary<string, string> LineTypes
+        {
+            get
+            {
+                return m_refLTypes;
+            }
+        }
+
+        public ConvLinesDialog()
+        {
+            InitializeComponent();
+        }
+
+        private void lstLTypes_DrawColumnHeader(object sender, DrawListViewColumnHeaderEventArgs e)
+        {
+            e.DrawDefault = true;
+        }
+
+        private void lstLTypes_DrawSubItem(object sender, DrawListViewSubItemEventArgs e)
+        {
+            Database workingDatabase = HostApplicationServices.WorkingDatabase;
+            if (e.ColumnIndex == 1)
+            {
+                System.Drawing.Rectangle bounds = e.Bounds;
+                bounds.Location = new System.Drawing.Point(0, 0);
+                using (Transaction transaction = workingDatabase.TransactionManager.StartTransaction())
+                {
+                    LinetypeTable linetypeTable = (LinetypeTable)transaction.GetObject(workingDatabase.LinetypeTableId, OpenMode.ForRead, false);
+                    string text = e.Item.Text;
+                    System.Drawing.Image img = System.Drawing.Image.FromHbitmap(Utils.DrawLineTypePattern(linetypeTable[text], bounds.Left, bounds.Top, bounds.Right, bounds.Bottom));
+                    e.Graphics.DrawImage(img, e.Bounds.Location);
+                }
+            }
+            else
+            {
+                e.DrawDefault = true;
+            }
+        }
+
+        private void cmdGetFile_Click(object sender, EventArgs e)
+        {
+            this.Hide();
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Title = "Choisir un fichier";
+            openFileDialog.Filter = "Type de ligne (.lin)|*.lin";
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
+            {
+                m_filename = openFileDialog.FileName;
+                this.lblFile.Text = m_filename;
+                this.lstLTypes.Items.Clear();
+                m_refLTypes = this.GetFileLineTypes(m_filename);
+                this.IconUpdate();
+            }
+            this.Show();
+        }
+
+        private void lstLTypes_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (this.lstLTypes.SelectedItems.Count == 0)
+                return;
+            ListViewItem selectedItem = this.lstLTypes.SelectedItems[0];
+            if (new GetLineTypeDialog().ShowDialog() != DialogResult.OK)
+                return;
+            string text = selectedItem.Text;
+            if (this.m_result.ContainsKey(text))
+            {
+                if (m_newLineType == string.Empty)
+                {
+                    this.m_result.Remove(text);
+                }
+                else
+                {
+                    this.m_result[text] = m_newLineType;
+                }
+            }
+            else if (m_newLineType == string.Empty)
+            {
+                this.m_result.Remove(text);
+            }
+            else
+            {
+                this.m_result.Add(text, m_newLineType);
+            }
+            selectedItem.SubItems[3].Text = m_newLineType;
+            this.cmdGetFile.Enabled = false;
+        }
+
+        private void cmdExport_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog saveFileDialog = new SaveFileDialog();
+            saveFileDialog.Filter = "Conversion de type de ligne (*.cvtl)|*.cvtl";
+            saveFileDialog.InitialDirectory = (string)Application.GetSystemVariable("DWGPREFIX");
+            if (saveFileDialog.ShowDialog() != DialogResult.OK)
+                return;
+            using (StreamWriter streamWriter = new StreamWriter(saveFileDialog.FileName))
+            {
+                foreach (KeyValuePair<string, string> keyValuePair in this.m_result)
+                    streamWriter.WriteLine(keyValuePair.Key + "," + keyValuePair.Value);
+            }
+        }
+
+        private void cmdImport_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "Conversion de type de ligne (*.cvtl)|*.cvtl";
+            openFileDialog.InitialDirectory = (string)Application.GetSystemVariable("DWGPREFIX");
+            if (openFileDialog.ShowDialog() != DialogResult.OK)
+                return;
+            using (StreamReader streamReader = new StreamReader(openFileDialog.FileName))
+            {
+                string str;
+                while ((str = streamReader.ReadLine()) != null)
+                {
+                    int length = str.IndexOf(',');
+                    if (length < 0)
+                        continue;
+                    string key = str.Substring(0, length);
+                    string str2 = str.Substring(length + 1);
+                    if (this.m_curLTypes.ContainsKey(key) && m_refLTypes.ContainsKey(str2))
+                    {
+                        if (this.m_result.ContainsKey(key))
+                        {
+                            this.m_result[key] = str2;
+                        }
+                        else
+                        {
+                            this.m_result.Add(key, str2);
+                        }
+                        for (int index = 0; index < this.lstLTypes.Items.Count; ++index)
+                        {
+                            ListViewItem listViewItem = this.lstLTypes.Items[index];
+                            if (listViewItem.Text == key)
+                            {
+                                listViewItem.SubItems[3].Text = str2;
+                                break;
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        private void cmdHelp_Click(object sender, EventArgs e)
+        {
+            Database mdiActiveDocumentDb = Application.DocumentManager.MdiActiveDocument.Database;
+            try
+            {
+                string filename = HostApplicationServices.Current.FindFile("ConvLines_18.chm", HostApplicationServices.WorkingDatabase, FindFileHint.Default);
+                System.Windows.Forms.Help.ShowHelp((Control)this, filename);
+            }
+            catch
+            {
+                Application.ShowAlertDialog("Le fichier \"ConvLines_18.chm\" est intouvable");
+            }
+        }
+
+        private void ReplaceLinetype(string lineType, string filename)
+        {
+            using (Application.DocumentManager.MdiActiveDocument.LockDocument())
+            {
+                using (ResultBuffer resultBuffer = new ResultBuffer(new TypedValue[3] { new TypedValue((int)LispDataType.Text, (object)"gc:ReplaceLineType"), new TypedValue((int)LispDataType.Text, (object)lineType), new TypedValue((int)LispDataType.Text, (object)filename) }))
+                    Application.Invoke(resultBuffer);
+            }
+        }
+
+        private void IconUpdate()
+        {
+            this.lstLTypes.Items.Clear();
+            foreach (KeyValuePair<string, string> keyValuePair in this.m_curLTypes)
+            {
+                ListViewItem listViewItem = new ListViewItem(new string[4] { keyValuePair.Key, string.Empty, keyValuePair.Value, string.Empty });
+                this.lstLTypes.Items.Add(listViewItem);
+                listViewItem.ImageIndex = m_refLTypes.ContainsKey(keyValuePair.Key) ? 1 : 0;
+            }
+        }
+
+        private Dictionary<string, string> GetCurrentLineTypes()
+        {
+            Database workingDatabase = HostApplicationServices.WorkingDatabase;
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+
+            using (Transaction transaction = workingDatabase.TransactionManager.StartTransaction())
+            {
+                LinetypeTable linetypeTable = (LinetypeTable)transaction.GetObject(workingDatabase.LinetypeTableId, OpenMode.ForRead);
+                foreach (ObjectId objectId in linetypeTable)
+                {
+                    LinetypeTableRecord linetypeTableRecord = (LinetypeTableRecord)transaction.GetObject(objectId, OpenMode.ForRead);
+
+                    string name = linetypeTableRecord.Name;
+                    if (!name.Equals("ByLayer", StringComparison.CurrentCultureIgnoreCase) && !name.Equals("ByBlock", StringComparison.CurrentCultureIgnoreCase) && (!name.Equals("Continuous", StringComparison.CurrentCultureIgnoreCase) && !Regex.IsMatch(name, Regex.Escape("|"))))
+                        dictionary.Add(name, linetypeTableRecord.AsciiDescription);
+                }
+            }
+
+            return dictionary;
+        }
+
+        private Dictionary<string, string> GetFileLineTypes(string filename)
+        {
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            using (StreamReader streamReader = new StreamReader(filename, System.Text.Encoding.Default))
+            {
+                string str;
+                while ((str = streamReader.ReadLine()) != null)
+                {
+                    if (str.StartsWith("*"))
+                    {
+                        int length = str.IndexOf(',');
+                        string key = length < 0 ? str.Substring(1) : str.Substring(1, length - 1);
+                        if (!dictionary.ContainsKey(key))
+                            dictionary.Add(key, length < 0 ? string.Empty : str.Substring(length + 1));
+                    }
+                }
+            }
+            return dictionary;
+        }
+
+        [LispFunction("CN_ConvLines")]
+        public ResultBuffer ConvLines(ResultBuffer resbuf)
+        {
+            Database workingDatabase = HostApplicationServices.WorkingDatabase;
+            try
+            {
+                m_filename = HostApplicationServices.Current.FindFile("LanlaVan_iso.lin", workingDatabase, FindFileHint.Default);
+            }
+            catch
+            {
+                try
+                {
+                    m_filename = HostApplicationServices.Current.FindFile("acadiso.lin", workingDatabase, FindFileHint.Default);
+                }
+                catch
+                {
+                    System.Windows.Forms.MessageBox.Show("Les fichiers 'LanlaVan_iso.lin' et 'acadiso.lin' sont introuvables", "LanlaVan ConvLines", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                    return null;
+                }
+            }
+            m_refLTypes = this.GetFileLineTypes(m_filename);
+            this.m_curLTypes = this.GetCurrentLineTypes();
+            this.m_result.Clear();
+            this.txtScale.Text = "1.0";
+            this.lblFile.Text = m_filename;
+            this.IconUpdate();
+            this.ShowDialog();
+            return new ResultBuffer(new TypedValue[1] { new TypedValue((int)LispDataType.T_atom) });
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && this.components != null)
+                this.components.Dispose();
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            components = new System.ComponentModel.Container();
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(ConvLinesDialog));
+            lblTitle = new Label();
+            lstLTypes = new System.Windows.Forms.ListView();
+            Nom = new ColumnHeader();
+            Descr = new ColumnHeader();
+            Conv = new ColumnHeader();
+            imgLst = new ImageList(components);
+            cmdGetFile = new Button();
+            txtScale = new TextBox();
+            lblScale = new Label();
+            cmdConvert = new Button();
+            cmdCancel = new Button();
+            grpFile = new GroupBox();
+            lblFile = new Label();
+            cmdExport = new Button();
+            cmdImport = new Button();
+            chkScale = new CheckBox();
+            cmdHelp = new Button();
+            Pres = new ColumnHeader();
+            this.grpFile.SuspendLayout();
+            this.SuspendLayout();
+            this.lblTitle.AutoSize = true;
+            this.lblTitle.Location = new System.Drawing.Point(12, 9);
+            this.lblTitle.Name = "lblTitle";
+            this.lblTitle.Size = new System.Drawing.Size(122, 13);
+            this.lblTitle.TabIndex = 0;
+            this.lblTitle.Text = "Types de lignes chargés";
+            this.lstLTypes.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            this.lstLTypes.Columns.AddRange(new ColumnHeader[4]
+            {
+        this.Nom,
+        this.Pres,
+        this.Descr,
+        this.Conv
+            });
+            this.lstLTypes.FullRowSelect = true;
+            this.lstLTypes.Location = new System.Drawing.Point(11, 27);
+            this.lstLTypes.MultiSelect = false;
+            this.lstLTypes.Name = "lstLTypes";
+            this.lstLTypes.OwnerDraw = true;
+            this.lstLTypes.Size = new System.Drawing.Size(528, 136);
+            this.lstLTypes.SmallImageList = this.imgLst;
+            this.lstLTypes.TabIndex = 1;
+            this.lstLTypes.UseCompatibleStateImageBehavior = false;
+            this.lstLTypes.View = View.Details;
+            this.lstLTypes.DrawColumnHeader += (new DrawListViewColumnHeaderEventHandler(this.lstLTypes_DrawColumnHeader));
+            this.lstLTypes.SelectedIndexChanged += (new EventHandler(this.lstLTypes_SelectedIndexChanged));
+            this.lstLTypes.DrawSubItem += (new DrawListViewSubItemEventHandler(this.lstLTypes_DrawSubItem));
+            this.Nom.Text = "Nom";
+            this.Nom.Width = 120;
+            this.Descr.Text = "Description";
+            this.Descr.Width = 140;
+            this.Conv.Text = "Conversion";
+            this.Conv.Width = 110;
+            this.imgLst.ImageStream = (ImageListStreamer)resources.GetObject("imgLst.ImageStream");
+            this.imgLst.TransparentColor = System.Drawing.Color.Transparent;
+            this.imgLst.Images.SetKeyName(0, "error_32.png");
+            this.imgLst.Images.SetKeyName(1, "checkmark_32.png");
+            this.cmdGetFile.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
+            this.cmdGetFile.Location = new System.Drawing.Point(452, 190);
+            this.cmdGetFile.Name = "cmdGetFile";
+            this.cmdGetFile.Size = new System.Drawing.Size(80, 23);
+            this.cmdGetFile.TabIndex = 3;
+            this.cmdGetFile.Text = "Parcourir...";
+            this.cmdGetFile.UseVisualStyleBackColor = true;
+            this.cmdGetFile.Click += (new EventHandler(this.cmdGetFile_Click));
+            this.txtScale.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
+            this.txtScale.Location = new System.Drawing.Point(289, 302);
+            this.txtScale.Name = "txtScale";
+            this.txtScale.Size = new System.Drawing.Size(50, 20);
+            this.txtScale.TabIndex = 6;
+            this.txtScale.Text = "1.0";
+            this.lblScale.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
+            this.lblScale.AutoSize = true;
+            this.lblScale.Location = new System.Drawing.Point(18, 305);
+            this.lblScale.Name = "lblScale";
+            this.lblScale.Size = new System.Drawing.Size(255, 13);
+            this.lblScale.TabIndex = 7;
+            this.lblScale.Text = "Multiplier l'échelle de type de ligne de tous les objets.";
+            this.cmdConvert.Anchor = AnchorStyles.Bottom;
+            this.cmdConvert.Location = new System.Drawing.Point(138, 339);
+            this.cmdConvert.Name = "cmdConvert";
+            this.cmdConvert.Size = new System.Drawing.Size(75, 23);
+            this.cmdConvert.TabIndex = 8;
+            this.cmdConvert.Text = "Convertir";
+            this.cmdConvert.UseVisualStyleBackColor = true;
+            this.cmdConvert.Click += (new EventHandler(this.cmdConvert_Click));
+            this.cmdCancel.Anchor = AnchorStyles.Bottom;
+            this.cmdCancel.DialogResult = DialogResult.Cancel;
+            this.cmdCancel.Location = new System.Drawing.Point(238, 339);
+            this.cmdCancel.Name = "cmdCancel";
+            this.cmdCancel.Size = new System.Drawing.Size(75, 23);
+            this.cmdCancel.TabIndex = 9;
+            this.cmdCancel.Text = "Annuler";
+            this.cmdCancel.UseVisualStyleBackColor = true;
+            this.grpFile.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
+            this.grpFile.Controls.Add((Control)this.lblFile);
+            this.grpFile.Location = new System.Drawing.Point(12, 180);
+            this.grpFile.Name = "grpFile";
+            this.grpFile.Size = new System.Drawing.Size(426, 42);
+            this.grpFile.TabIndex = 10;
+            this.grpFile.TabStop = false;
+            this.grpFile.Text = "Fichier de référence";
+            this.lblFile.AutoSize = true;
+            this.lblFile.Location = new System.Drawing.Point(6, 20);
+            this.lblFile.Name = "lblFile";
+            this.lblFile.Size = new System.Drawing.Size(35, 13);
+            this.lblFile.TabIndex = 0;
+            this.lblFile.Text = "fichier";
+            this.cmdExport.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
+            this.cmdExport.Location = new System.Drawing.Point(21, 238);
+            this.cmdExport.Name = "cmdExport";
+            this.cmdExport.Size = new System.Drawing.Size(80, 23);
+            this.cmdExport.TabIndex = 12;
+            this.cmdExport.Text = "Exporter...";
+            this.cmdExport.UseVisualStyleBackColor = true;
+            this.cmdExport.Click += (new EventHandler(this.cmdExport_Click));
+            this.cmdImport.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
+            this.cmdImport.Location = new System.Drawing.Point(146, 238);
+            this.cmdImport.Name = "cmdImport";
+            this.cmdImport.Size = new System.Drawing.Size(80, 23);
+            this.cmdImport.TabIndex = 13;
+            this.cmdImport.Text = "Importer...";
+            this.cmdImport.UseVisualStyleBackColor = true;
+            this.cmdImport.Click += (new EventHandler(this.cmdImport_Click));
+            this.chkScale.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left);
+            this.chkScale.AutoSize = true;
+            this.chkScale.Location = new System.Drawing.Point(21, 277);
+            this.chkScale.Name = "chkScale";
+            this.chkScale.Size = new System.Drawing.Size(287, 17);
+            this.chkScale.TabIndex = 14;
+            this.chkScale.Text = "Forcer l'échelle de type de ligne de tous les objets à 1.0";
+            this.chkScale.UseVisualStyleBackColor = true;
+            this.cmdHelp.Anchor = AnchorStyles.Bottom;
+            this.cmdHelp.Location = new System.Drawing.Point(339, 339);
+            this.cmdHelp.Name = "cmdHelp";
+            this.cmdHelp.Size = new System.Drawing.Size(75, 23);
+            this.cmdHelp.TabIndex = 15;
+            this.cmdHelp.Text = "Aide";
+            this.cmdHelp.UseVisualStyleBackColor = true;
+            this.cmdHelp.Click += (new EventHandler(this.cmdHelp_Click));
+            this.Pres.Text = "Présentation";
+            this.Pres.Width = 140;
+            this.AutoScaleDimensions = new SizeF(6f, 13f);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(552, 373);
+            this.Controls.Add((Control)this.cmdHelp);
+            this.Controls.Add((Control)this.chkScale);
+            this.Controls.Add((Control)this.cmdImport);
+            this.Controls.Add((Control)this.cmdExport);
+            this.Controls.Add((Control)this.grpFile);
+            this.Controls.Add((Control)this.cmdCancel);
+            this.Controls.Add((Control)this.cmdConvert);
+            this.Controls.Add((Control)this.lblScale);
+            this.Controls.Add((Control)this.txtScale);
+            this.Controls.Add((Control)this.cmdGetFile);
+            this.Controls.Add((Control)this.lstLTypes);
+            this.Controls.Add((Control)this.lblTitle);
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.MinimumSize = new System.Drawing.Size(560, 400);
+            this.Name = "ConvLinesDialog";
+            this.ShowIcon = false;
+            this.StartPosition = FormStartPosition.CenterParent;
+            this.Text = "Convertisseur de types de ligne";
+            this.grpFile.ResumeLayout(false);
+            this.grpFile.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+    }
+}
