@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.IO;
@@ -209,8 +210,60 @@ namespace ConvertLineTypes
             }
             catch
             {
-                Application.ShowAlertDialog("Le fichier \"ConvLines_18.chm\" est intouvable");
+                Application.ShowAlertDialog("Le fichier \"ConvLines_18.chm\" est introuvable");
             }
+        }
+
+        private void cmdConvert_Click(object sender, EventArgs e)
+        {
+            double factor;
+            if (!double.TryParse(this.txtScale.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out factor) || factor <= 0.0)
+            {
+                System.Windows.Forms.MessageBox.Show("L'échelle de type de ligne doit être un nombre supérieur à 0 (ex. 0.5).", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                return;
+            }
+            foreach (string lineType in this.m_result.Values)
+                this.ReplaceLinetype(lineType, m_filename);
+            Database workingDatabase = HostApplicationServices.WorkingDatabase;
+            using (Application.DocumentManager.MdiActiveDocument.LockDocument())
+            {
+                using (Transaction transaction = workingDatabase.TransactionManager.StartTransaction())
+                {
+                    LinetypeTable linetypeTable = (LinetypeTable)transaction.GetObject(workingDatabase.LinetypeTableId, OpenMode.ForRead);
+                    LayerTable layerTable = (LayerTable)transaction.GetObject(workingDatabase.LayerTableId, OpenMode.ForRead);
+                    string newLineType;
+                    foreach (ObjectId layerId in layerTable)
+                    {
+                        LayerTableRecord layerTableRecord = (LayerTableRecord)transaction.GetObject(layerId, OpenMode.ForRead);
+                        LinetypeTableRecord linetypeTableRecord = (LinetypeTableRecord)transaction.GetObject(layerTableRecord.LinetypeObjectId, OpenMode.ForRead);
+                        if (this.m_result.TryGetValue(linetypeTableRecord.Name, out newLineType))
+                        {
+                            layerTableRecord = (LayerTableRecord)transaction.GetObject(layerId, OpenMode.ForWrite);
+                            layerTableRecord.LinetypeObjectId = linetypeTable[newLineType];
+                        }
+                    }
+                    BlockTable blockTable = (BlockTable)transaction.GetObject(workingDatabase.BlockTableId, OpenMode.ForRead);
+                    foreach (ObjectId blockId in blockTable)
+                    {
+                        BlockTableRecord blockTableRecord = (BlockTableRecord)transaction.GetObject(blockId, OpenMode.ForRead);
+                        foreach (ObjectId entityId in blockTableRecord)
+                        {
+                            Entity entity = (Entity)transaction.GetObject(entityId, OpenMode.ForRead);
+                            bool convert = this.m_result.TryGetValue(entity.Linetype, out newLineType);
+                            if (!convert && !this.chkScale.Checked && factor == 1.0)
+                                continue;
+                            entity = (Entity)transaction.GetObject(entityId, OpenMode.ForWrite);
+                            if (convert)
+                                entity.Linetype = newLineType;
+                            if (this.chkScale.Checked)
+                                entity.LinetypeScale = 1.0;
+                            entity.LinetypeScale *= factor;
+                        }
+                    }
+                    transaction.Commit();
+                }
+            }
+            this.DialogResult = DialogResult.OK;
         }
 
         private void ReplaceLinetype(string lineType, string filename)
