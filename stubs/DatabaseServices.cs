@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.Filename = filename;
         }
 
-        public string Filename { get; private set; }
+        internal string Filename { get; private set; }
 
         public TransactionManager TransactionManager { get; } = new TransactionManager();
 
@@ -123,9 +123,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class DBObject
     {
-        public ObjectId ObjectId => new ObjectId(this);
+        internal ObjectId ObjectId => new ObjectId(this);
 
-        public bool IsWriteEnabled { get; internal set; }
+        internal bool IsWriteEnabled { get; set; }
 
         protected void AssertWriteEnabled()
         {
@@ -231,7 +231,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.m_linetype = linetype;
         }
 
-        public string Layer { get; private set; }
+        internal string Layer { get; private set; }
 
         public string Linetype
         {
@@ -260,7 +260,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             this.Value = value;
         }
 
-        public object Value { get; private set; }
+        internal object Value { get; private set; }
     }
 
     public class ResultBuffer : IDisposable
