@@ -14,6 +14,18 @@ using Autodesk.AutoCAD.Runtime;
 
 public static class Host
 {
+    private static string s_pluginFolder;
+
+    // The loaded plug-in's own dependencies are found beside it, whatever version it asks for.
+    static Host()
+    {
+        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+        {
+            string path = s_pluginFolder == null ? null : Path.Combine(s_pluginFolder, new AssemblyName(e.Name).Name + ".dll");
+            return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+        };
+    }
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -48,14 +60,9 @@ public static class Host
     }
 
     // What NETLOAD then (NAME) do: the method whose [LispFunction] is NAME, on a new instance of its class, with no arguments.
-    // The plug-in's own dependencies are found beside it, whatever version it asks for.
     public static ResultBuffer Call(string plugin, string name)
     {
-        AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
-        {
-            string path = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(plugin)), new AssemblyName(e.Name).Name + ".dll");
-            return File.Exists(path) ? Assembly.LoadFrom(path) : null;
-        };
+        s_pluginFolder = Path.GetDirectoryName(Path.GetFullPath(plugin));
         MethodInfo method = Assembly.LoadFrom(plugin).GetTypes().SelectMany(t => t.GetMethods())
             .First(m => m.GetCustomAttributes<LispFunctionAttribute>().Any(a => a.GlobalName.Equals(name, StringComparison.OrdinalIgnoreCase)));
         return (ResultBuffer)method.Invoke(Activator.CreateInstance(method.DeclaringType), new object[] { null });
