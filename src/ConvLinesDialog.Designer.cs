@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.IO;
+using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -41,6 +42,9 @@ namespace ConvertLineTypes
         private Dictionary<string, string> m_curLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
         private static Dictionary<string, string> m_refLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
         private Dictionary<string, string> m_result = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
 
         internal static string Filename
         {
@@ -87,8 +91,10 @@ namespace ConvertLineTypes
                 {
                     LinetypeTable linetypeTable = (LinetypeTable)transaction.GetObject(workingDatabase.LinetypeTableId, OpenMode.ForRead, false);
                     string text = e.Item.Text;
-                    System.Drawing.Image img = System.Drawing.Image.FromHbitmap(Utils.DrawLineTypePattern(linetypeTable[text], bounds.Left, bounds.Top, bounds.Right, bounds.Bottom));
-                    e.Graphics.DrawImage(img, e.Bounds.Location);
+                    IntPtr hbitmap = Utils.DrawLineTypePattern(linetypeTable[text], bounds.Left, bounds.Top, bounds.Right, bounds.Bottom);
+                    using (System.Drawing.Image img = System.Drawing.Image.FromHbitmap(hbitmap))
+                        e.Graphics.DrawImage(img, e.Bounds.Location);
+                    DeleteObject(hbitmap);
                 }
             }
             else
@@ -99,7 +105,8 @@ namespace ConvertLineTypes
 
         private void cmdGetFile_Click(object sender, EventArgs e)
         {
-            this.Hide();
+            // Out of sight while the file is chosen: Hide() would end the ShowDialog of ConvLines.
+            this.Opacity = 0.0;
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Title = "Choisir un fichier";
             openFileDialog.Filter = "Type de ligne (.lin)|*.lin";
@@ -111,7 +118,7 @@ namespace ConvertLineTypes
                 m_refLTypes = this.GetFileLineTypes(m_filename);
                 this.IconUpdate();
             }
-            this.Show();
+            this.Opacity = 1.0;
         }
 
         private void lstLTypes_SelectedIndexChanged(object sender, EventArgs e)
@@ -189,12 +196,13 @@ namespace ConvertLineTypes
                         for (int index = 0; index < this.lstLTypes.Items.Count; ++index)
                         {
                             ListViewItem listViewItem = this.lstLTypes.Items[index];
-                            if (listViewItem.Text == key)
+                            if (listViewItem.Text.Equals(key, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 listViewItem.SubItems[3].Text = str2;
                                 break;
                             }
                         }
+                        this.cmdGetFile.Enabled = false;
                     }
                 }
             }
@@ -289,7 +297,7 @@ namespace ConvertLineTypes
         private Dictionary<string, string> GetCurrentLineTypes()
         {
             Database workingDatabase = HostApplicationServices.WorkingDatabase;
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> dictionary = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
 
             using (Transaction transaction = workingDatabase.TransactionManager.StartTransaction())
             {
@@ -309,7 +317,7 @@ namespace ConvertLineTypes
 
         private Dictionary<string, string> GetFileLineTypes(string filename)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            Dictionary<string, string> dictionary = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
             using (StreamReader streamReader = new StreamReader(filename, System.Text.Encoding.Default))
             {
                 string str;

@@ -214,13 +214,14 @@ public class ConvLinesDialogTests
     }
 
     [Fact]
-    public void ImportThenExport_KeepsOnlyPairsOfKnownLinetypes_InTheDrawingFolderByDefault()
+    public void ImportThenExport_KeepsOnlyPairsOfKnownLinetypes_LocksBrowse_InTheDrawingFolderByDefault()
     {
         this.Open("acadiso.lin");
         string import = Path.Combine(this.m_folder, "in.cvtl");
         File.WriteAllLines(import, new string[] { "OLD_CENTER,CENTER", "sans virgule", "OLD_HIDDEN,INCONNU", "INCONNU,HIDDEN", "DASHED,HIDDEN" });
         this.Run(this.Click<ConvLinesDialog>("cmdImport"), AnswerFile(import), this.Click<ConvLinesDialog>("cmdExport"), AnswerFile("out.cvtl"), this.Click<ConvLinesDialog>("cmdCancel"));
         Assert.Equal(new string[] { "DASHED:1:HIDDEN", "OLD_CENTER:0:CENTER", "OLD_HIDDEN:0:" }, this.Rows());
+        Assert.False(Find<Button>(this.m_dialog, "cmdGetFile").Enabled);
         Assert.Equal(new string[] { "OLD_CENTER,CENTER", "DASHED,HIDDEN" }, File.ReadAllLines(Path.Combine(this.m_folder, "out.cvtl")));
     }
 
