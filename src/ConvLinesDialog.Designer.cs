@@ -175,30 +175,30 @@ namespace ConvertLineTypes
                 return;
             using (StreamReader streamReader = new StreamReader(openFileDialog.FileName))
             {
-                string str;
-                while ((str = streamReader.ReadLine()) != null)
+                string line;
+                while ((line = streamReader.ReadLine()) != null)
                 {
-                    int length = str.IndexOf(',');
-                    if (length < 0)
+                    int comma = line.IndexOf(',');
+                    if (comma < 0)
                         continue;
-                    string key = str.Substring(0, length);
-                    string str2 = str.Substring(length + 1);
-                    if (this.m_curLTypes.ContainsKey(key) && m_refLTypes.ContainsKey(str2))
+                    string key = line.Substring(0, comma);
+                    string newLineType = line.Substring(comma + 1);
+                    if (this.m_curLTypes.ContainsKey(key) && m_refLTypes.ContainsKey(newLineType))
                     {
                         if (this.m_result.ContainsKey(key))
                         {
-                            this.m_result[key] = str2;
+                            this.m_result[key] = newLineType;
                         }
                         else
                         {
-                            this.m_result.Add(key, str2);
+                            this.m_result.Add(key, newLineType);
                         }
                         for (int index = 0; index < this.lstLTypes.Items.Count; ++index)
                         {
                             ListViewItem listViewItem = this.lstLTypes.Items[index];
                             if (listViewItem.Text.Equals(key, StringComparison.CurrentCultureIgnoreCase))
                             {
-                                listViewItem.SubItems[3].Text = str2;
+                                listViewItem.SubItems[3].Text = newLineType;
                                 break;
                             }
                         }
@@ -320,15 +320,15 @@ namespace ConvertLineTypes
             Dictionary<string, string> dictionary = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
             using (StreamReader streamReader = new StreamReader(filename, System.Text.Encoding.Default))
             {
-                string str;
-                while ((str = streamReader.ReadLine()) != null)
+                string line;
+                while ((line = streamReader.ReadLine()) != null)
                 {
-                    if (str.StartsWith("*"))
+                    if (line.StartsWith("*"))
                     {
-                        int length = str.IndexOf(',');
-                        string key = length < 0 ? str.Substring(1) : str.Substring(1, length - 1);
+                        int comma = line.IndexOf(',');
+                        string key = comma < 0 ? line.Substring(1) : line.Substring(1, comma - 1);
                         if (!dictionary.ContainsKey(key))
-                            dictionary.Add(key, length < 0 ? string.Empty : str.Substring(length + 1));
+                            dictionary.Add(key, comma < 0 ? string.Empty : line.Substring(comma + 1));
                     }
                 }
             }
