@@ -39,9 +39,9 @@ namespace ConvertLineTypes
         private ListView lstLTypes;
         private static string m_filename = string.Empty;
         private static string m_newLineType = string.Empty;
-        private Dictionary<string, string> m_curLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
-        private static Dictionary<string, string> m_refLTypes = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
-        private Dictionary<string, string> m_result = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+        private Dictionary<string, string> m_curLTypes = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        private static Dictionary<string, string> m_refLTypes = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
+        private Dictionary<string, string> m_result = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
 
         [DllImport("gdi32.dll")]
         private static extern bool DeleteObject(IntPtr hObject);
@@ -214,7 +214,7 @@ namespace ConvertLineTypes
             try
             {
                 string filename = HostApplicationServices.Current.FindFile("ConvLines_18.chm", HostApplicationServices.WorkingDatabase, FindFileHint.Default);
-                System.Windows.Forms.Help.ShowHelp((Control)this, filename);
+                System.Windows.Forms.Help.ShowHelp(this, filename);
             }
             catch
             {
@@ -278,7 +278,7 @@ namespace ConvertLineTypes
         {
             using (Application.DocumentManager.MdiActiveDocument.LockDocument())
             {
-                using (ResultBuffer resultBuffer = new ResultBuffer(new TypedValue[3] { new TypedValue((int)LispDataType.Text, (object)"gc:ReplaceLineType"), new TypedValue((int)LispDataType.Text, (object)lineType), new TypedValue((int)LispDataType.Text, (object)filename) }))
+                using (ResultBuffer resultBuffer = new ResultBuffer(new TypedValue[3] { new TypedValue((int)LispDataType.Text, "gc:ReplaceLineType"), new TypedValue((int)LispDataType.Text, lineType), new TypedValue((int)LispDataType.Text, filename) }))
                     Application.Invoke(resultBuffer);
             }
         }
@@ -297,7 +297,7 @@ namespace ConvertLineTypes
         private Dictionary<string, string> GetCurrentLineTypes()
         {
             Database workingDatabase = HostApplicationServices.WorkingDatabase;
-            Dictionary<string, string> dictionary = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+            Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
 
             using (Transaction transaction = workingDatabase.TransactionManager.StartTransaction())
             {
@@ -317,7 +317,7 @@ namespace ConvertLineTypes
 
         private Dictionary<string, string> GetFileLineTypes(string filename)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.CurrentCultureIgnoreCase);
+            Dictionary<string, string> dictionary = new Dictionary<string, string>(StringComparer.CurrentCultureIgnoreCase);
             using (StreamReader streamReader = new StreamReader(filename, System.Text.Encoding.Default))
             {
                 string line;
@@ -471,7 +471,7 @@ namespace ConvertLineTypes
             this.cmdCancel.Text = "Annuler";
             this.cmdCancel.UseVisualStyleBackColor = true;
             this.grpFile.Anchor = (AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
-            this.grpFile.Controls.Add((Control)this.lblFile);
+            this.grpFile.Controls.Add(this.lblFile);
             this.grpFile.Location = new System.Drawing.Point(12, 180);
             this.grpFile.Name = "grpFile";
             this.grpFile.Size = new System.Drawing.Size(426, 42);
@@ -521,18 +521,18 @@ namespace ConvertLineTypes
             this.AutoScaleDimensions = new SizeF(6f, 13f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(552, 373);
-            this.Controls.Add((Control)this.cmdHelp);
-            this.Controls.Add((Control)this.chkScale);
-            this.Controls.Add((Control)this.cmdImport);
-            this.Controls.Add((Control)this.cmdExport);
-            this.Controls.Add((Control)this.grpFile);
-            this.Controls.Add((Control)this.cmdCancel);
-            this.Controls.Add((Control)this.cmdConvert);
-            this.Controls.Add((Control)this.lblScale);
-            this.Controls.Add((Control)this.txtScale);
-            this.Controls.Add((Control)this.cmdGetFile);
-            this.Controls.Add((Control)this.lstLTypes);
-            this.Controls.Add((Control)this.lblTitle);
+            this.Controls.Add(this.cmdHelp);
+            this.Controls.Add(this.chkScale);
+            this.Controls.Add(this.cmdImport);
+            this.Controls.Add(this.cmdExport);
+            this.Controls.Add(this.grpFile);
+            this.Controls.Add(this.cmdCancel);
+            this.Controls.Add(this.cmdConvert);
+            this.Controls.Add(this.lblScale);
+            this.Controls.Add(this.txtScale);
+            this.Controls.Add(this.cmdGetFile);
+            this.Controls.Add(this.lstLTypes);
+            this.Controls.Add(this.lblTitle);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.MinimumSize = new System.Drawing.Size(560, 400);

@@ -60,10 +60,10 @@ namespace ConvertLineTypes
             this.cmdCancel = new System.Windows.Forms.Button();
             this.SuspendLayout();
             
-            componentResourceManager.ApplyResources((object)this.lblFile, "lblFile");
+            componentResourceManager.ApplyResources(this.lblFile, "lblFile");
             this.lblFile.Name = "lblFile";
             
-            componentResourceManager.ApplyResources((object)this.lstLtypes, "lstLtypes");
+            componentResourceManager.ApplyResources(this.lstLtypes, "lstLtypes");
             this.lstLtypes.Columns.AddRange(new ColumnHeader[2]
             {
         this.Nom,
@@ -74,25 +74,25 @@ namespace ConvertLineTypes
             this.lstLtypes.UseCompatibleStateImageBehavior = false;
             this.lstLtypes.View = System.Windows.Forms.View.Details;
             this.lstLtypes.SelectedIndexChanged += (new EventHandler(this.lstLtypes_SelectedIndexChanged));
-            componentResourceManager.ApplyResources((object)this.Nom, "Nom");
-            componentResourceManager.ApplyResources((object)this.Descr, "Descr");
+            componentResourceManager.ApplyResources(this.Nom, "Nom");
+            componentResourceManager.ApplyResources(this.Descr, "Descr");
             
-            componentResourceManager.ApplyResources((object)this.cmdOk, "cmdOk");
+            componentResourceManager.ApplyResources(this.cmdOk, "cmdOk");
             this.cmdOk.DialogResult = DialogResult.OK;
             this.cmdOk.Name = "cmdOk";
             this.cmdOk.UseVisualStyleBackColor = true;
             this.cmdOk.Click += (new EventHandler(this.cmdOk_Click));
-            componentResourceManager.ApplyResources((object)this.cmdCancel, "cmdCancel");
+            componentResourceManager.ApplyResources(this.cmdCancel, "cmdCancel");
             this.cmdCancel.DialogResult = DialogResult.Cancel;
             this.cmdCancel.Name = "cmdCancel";
             this.cmdCancel.UseVisualStyleBackColor = true;
-            componentResourceManager.ApplyResources((object)this, "$this");
+            componentResourceManager.ApplyResources(this, "$this");
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.CancelButton = (IButtonControl)this.cmdCancel;
-            this.Controls.Add((System.Windows.Forms.Control)this.cmdCancel);
-            this.Controls.Add((System.Windows.Forms.Control)this.cmdOk);
-            this.Controls.Add((System.Windows.Forms.Control)this.lstLtypes);
-            this.Controls.Add((System.Windows.Forms.Control)this.lblFile);
+            this.CancelButton = this.cmdCancel;
+            this.Controls.Add(this.cmdCancel);
+            this.Controls.Add(this.cmdOk);
+            this.Controls.Add(this.lstLtypes);
+            this.Controls.Add(this.lblFile);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
             this.Name = "GetLineTypeDialog";
