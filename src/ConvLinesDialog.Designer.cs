@@ -210,7 +210,6 @@ namespace ConvertLineTypes
 
         private void cmdHelp_Click(object sender, EventArgs e)
         {
-            Database mdiActiveDocumentDb = Application.DocumentManager.MdiActiveDocument.Database;
             try
             {
                 string filename = HostApplicationServices.Current.FindFile("ConvLines_18.chm", HostApplicationServices.WorkingDatabase, FindFileHint.Default);
