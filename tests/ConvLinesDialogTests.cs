@@ -269,7 +269,7 @@ public class ConvLinesDialogTests
         this.Open("acadiso.lin");
         string viewer = Path.Combine(this.m_folder, "viewer");
         string given = Path.Combine(this.m_folder, "given");
-        File.WriteAllText(viewer, "#!/bin/sh\necho \"$@\" > '" + given + "'\n");
+        File.WriteAllText(viewer, "#!/bin/sh\necho \"$@\" > '" + given + ".part' && mv '" + given + ".part' '" + given + "'\n");
         Process.Start("chmod", "+x " + viewer).WaitForExit();
         Environment.SetEnvironmentVariable("MONO_HELP_VIEWER", viewer);
         Environment.SetEnvironmentVariable("ACAD", Path.Combine(AppContext.BaseDirectory, "help"));
